@@ -70,14 +70,14 @@ namespace CompactarVideo
    // The OR adds TLS 1.2 to the process-wide protocols without removing others; on .NET 4.5 it is
    // not enabled by default.
    ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;
-   // Redirects are not followed, so the bearer header is only ever sent to the fixed endpoint
-   // below.
+   // Redirects are not followed, so the bearer header is only ever sent to the endpoint stored in
+   // the settings (the OpenAI address unless preferencias.json names another).
    using(HttpClientHandler handler=new HttpClientHandler{AllowAutoRedirect=false})
    using(HttpClient client=new HttpClient(handler){Timeout=TimeSpan.FromSeconds(60)})
    {
     client.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",key.Trim());
     using(StringContent content=new StringContent(RequestBody(model,technical,goal),Encoding.UTF8,"application/json"))
-    using(HttpResponseMessage response=await client.PostAsync("https://api.openai.com/v1/responses",content,token).ConfigureAwait(false))
+    using(HttpResponseMessage response=await client.PostAsync(Store.Load().Endpoint,content,token).ConfigureAwait(false))
     {
      // Only the status code is shown; the response body is not read on failure.
      if(!response.IsSuccessStatusCode)throw new IOException("OpenAI retornou HTTP "+(int)response.StatusCode+". Verifique chave, saldo, limites e acesso ao modelo. Nenhuma configuração foi aplicada.");
@@ -93,6 +93,7 @@ namespace CompactarVideo
   public bool Floating;
   public string ToolsDirectory="";
   public string Model="gpt-4.1-mini";
+  public string Endpoint="https://api.openai.com/v1/responses";
  }
  public static class Store
  {
