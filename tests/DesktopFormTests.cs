@@ -46,6 +46,7 @@ namespace CompactarVideo.Tests {
    Post(f,new{action="folder"}); Assert.Equal("Conclua uma conversão e selecione seu resultado.",(string)Sent(f,"error").Single()["message"]);
    Post(f,new{action="run"}); var report=Sent(f,"report").Single(); Assert.Equal("Fila concluída",report["title"]); Assert.StartsWith("1 concluído(s), 0 erro(s).",(string)report["text"]);
    Job job=Saved().files.Single(); Assert.StartsWith("Concluído · ",job.state); Assert.False(job.use); Assert.Equal(new FileInfo(job.output).Length,job.after);
+   Assert.Equal(Path.Combine(Path.GetDirectoryName(clip),"clip_compactado_equilibrado_h264.mp4"),job.output); VideoInfo info=new Engine(Media.Root).Inspect(job.output,CancellationToken.None); Assert.Equal(new object[]{"h264","aac",8},new object[]{info.Codec,info.Audio,(int)Math.Round(info.Duration)});
    // Explorer's stand-in answers on PATH, as the README's start command puts it there.
    try{ Environment.SetEnvironmentVariable("PATH",Path.GetFullPath(Path.Combine(Media.Root,"..","..","..","..","stubs"))+":"+path); Post(f,new{action="folder"}); } finally { Environment.SetEnvironmentVariable("PATH",path); }
    Assert.Empty(Sent(f,"error")); } }

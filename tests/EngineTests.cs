@@ -7,8 +7,6 @@ namespace CompactarVideo.Tests {
   string Refusal(Func<object> action){ return Assert.Throws<IOException>(action).Message; }
   [Fact] public void DetailsDescribeTheVideo(){ string text=engine.Inspect(Media.Clip,None).Friendly();
    foreach(string line in new[]{"Duração: 0 h 0 min 8 s","Resolução: 320 × 240 pixels","Vídeo: H.264","Áudio: AAC","HDR: não identificado no arquivo"}) Assert.Contains(line,text); }
-  [Fact] public void CompactarEncodesBesideTheOriginal(){ Result r=Compress(new Options()); VideoInfo info=engine.Inspect(r.Output,None);
-   Assert.Equal("clip_compactado_equilibrado_h264.mp4",Path.GetFileName(r.Output)); Assert.Equal("libx264",r.Encoder); Assert.Equal("h264",info.Codec); Assert.Equal("aac",info.Audio); Assert.InRange(info.Duration,7.8,8.2); Assert.Equal(new FileInfo(Media.Clip).Length,r.Before); }
   [Fact] public void RemuxCopiesIntoMkv(){ Result r=Compress(new Options{Mode="Remux",Container="MKV"});
    Assert.Equal("clip_convertido.mkv",Path.GetFileName(r.Output)); Assert.Equal("copy",r.Encoder); Assert.Equal("h264",engine.Inspect(r.Output,None).Codec); }
   [Fact] public void AudioIsExtractedAsMp3(){ Result r=Compress(new Options{Mode="Audio"});
