@@ -1,4 +1,4 @@
-using System; using System.Diagnostics; using System.IO; using CompactarVideo; using Xunit;
+using System; using System.IO; using System.Threading; using CompactarVideo; using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization=true)]
 namespace CompactarVideo.Tests {
  /// <summary>
@@ -12,6 +12,6 @@ namespace CompactarVideo.Tests {
   public static string Make(string name,string args){ string path=Path.Combine(Data,"origem",name); Directory.CreateDirectory(Path.GetDirectoryName(path)); Run("ffmpeg","-v error -y "+args+" "+Engine.Quote(path)); return path; }
   /// <summary>A copy in a folder of its own, so that each test's results stand alone beside it.</summary>
   public static string Fresh(string source){ string dir=Path.Combine(Data,Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); string path=Path.Combine(dir,Path.GetFileName(source)); File.Copy(source,path); return path; }
-  static void Run(string exe,string args){ using(var p=Process.Start(new ProcessStartInfo(exe,args){UseShellExecute=false})){ p.WaitForExit(); if(p.ExitCode!=0) throw new IOException(exe+" "+args); } }
+  static void Run(string exe,string args){ Engine.Capture(exe,args,120000,CancellationToken.None); }
  }
 }
