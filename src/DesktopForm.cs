@@ -76,10 +76,10 @@ namespace CompactarVideo {
   private void Report(string title,string text){ Send(new{type="report",title=title,text=text}); }
   private string TextValue(Dictionary<string,object> d,string name){ object o; return d.TryGetValue(name,out o)?Convert.ToString(o):""; }
   /// <summary>
-  /// When the id is missing or matches nothing, the first job in the list is used; it is null only
-  /// when the list is empty.
+  /// When the id is missing, the first job in the list is used; an id that matches nothing, or an
+  /// empty list, gives null.
   /// </summary>
-  private Job Find(Dictionary<string,object> d){ return session.files.FirstOrDefault(delegate(Job j){return j.id==TextValue(d,"id");}) ?? session.files.FirstOrDefault(); }
+  private Job Find(Dictionary<string,object> d){ string id=TextValue(d,"id"); return session.files.FirstOrDefault(delegate(Job j){return j.id==id;}) ?? (id==""?session.files.FirstOrDefault():null); }
   /// <summary>
   /// Only existing files with a listed video extension are added, and a path already queued is
   /// skipped without regard to case; the session is saved even when nothing new was added.

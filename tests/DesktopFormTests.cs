@@ -28,7 +28,7 @@ namespace CompactarVideo.Tests {
    using(var f=Open(null)){ Post(f,new{action="drop"},Files(Media.Clip,text,Path.Combine(Media.Data,"nenhum.mp4"),Media.Silent)); Post(f,new{action="drop"},Files(Media.Clip));
     Assert.Equal(new[]{Media.Clip,Media.Silent},Saved().files.Select(j=>j.path)); } }
   [Fact] public void QueueUpkeepIsSaved(){ using(var f=Open(null)){ Post(f,new{action="drop"},Files(Media.Clip,Media.Silent)); List<Job> jobs=Saved().files;
-   Post(f,new{action="check",id=jobs[0].id,use=false}); Post(f,new{action="remove",id=jobs[1].id}); Job left=Saved().files.Single(); Assert.Equal(jobs[0].id,left.id); Assert.False(left.use); } }
+   Post(f,new{action="check",id=jobs[0].id,use=false}); Post(f,new{action="remove",id=jobs[1].id}); Post(f,new{action="remove",id=jobs[1].id}); Post(f,new{action="check",id=jobs[1].id,use=true}); Job left=Saved().files.Single(); Assert.Equal(jobs[0].id,left.id); Assert.False(left.use); } }
   [Fact] public void OptionsAreSavedWithTheQueueAndInvalidOnesRefused(){ using(var f=Open(null)){
    Post(f,new{action="options",options=new{Quality="Alta",Codec="HEVC",Hardware="CPU",Container="MKV",Resolution="720p",Fps=30,Start=1.5,Seconds=4,TargetMB=20,Mode="Compactar",Rotation="Direita",Mute=true}});
    Options saved=Saved().options; Assert.Equal(new object[]{"Alta","HEVC","CPU","MKV","720p",30,1.5,4.0,20.0,"Direita",true},new object[]{saved.Quality,saved.Codec,saved.Hardware,saved.Container,saved.Resolution,saved.Fps,saved.Start,saved.Seconds,saved.TargetMB,saved.Rotation,saved.Mute});
