@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using System.Net; using System.Net.Sockets; using System.Text; using System.Threading; using CompactarVideo; using Xunit;
+using System; using System.Collections.Generic; using System.IO; using System.Net; using System.Net.Sockets; using System.Text; using System.Threading; using Xunit;
 namespace CompactarVideo.Tests {
  /// <summary>
  /// A listener in the Responses format on 127.0.0.1, named in preferencias.json as the endpoint: it answers the key

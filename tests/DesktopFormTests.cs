@@ -1,4 +1,4 @@
-using System; using System.Collections; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Reflection; using System.Threading; using System.Windows.Forms; using CompactarVideo; using Microsoft.Web.WebView2.Core; using Microsoft.Web.WebView2.WinForms; using Xunit;
+using System; using System.Collections; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Reflection; using System.Threading; using System.Windows.Forms; using Microsoft.Web.WebView2.Core; using Microsoft.Web.WebView2.WinForms; using Xunit;
 namespace CompactarVideo.Tests {
  /// <summary>
  /// The window as Program.Main makes it, its message handler fed what the page posts through the WebView2 stand-in

@@ -1,4 +1,4 @@
-using System; using System.IO; using System.Threading; using CompactarVideo; using Xunit;
+using System; using System.IO; using System.Threading; using Xunit;
 namespace CompactarVideo.Tests {
  public class EngineTests {
   // The engine as DesktopForm makes it: rooted where the program runs.

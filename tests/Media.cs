@@ -1,4 +1,4 @@
-using System; using System.IO; using System.Threading; using CompactarVideo; using Xunit;
+using System; using System.IO; using System.Threading; using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization=true)]
 namespace CompactarVideo.Tests {
  /// <summary>
