@@ -42,7 +42,7 @@ namespace CompactarVideo {
   /// Availability is cached per NVENC encoder name until ResetGpuCache is called. A cancelled probe
   /// is rethrown and not cached. Any other failure is cached as unavailable.
   /// </summary>
-  public bool GpuAvailable(string codec,CancellationToken token){string key=codec=="HEVC"?"hevc_nvenc":(codec=="AV1"?"av1_nvenc":"h264_nvenc");lock(available)if(available.ContainsKey(key))return available[key];try{Capture(Tool("ffmpeg"),"-v error -nostdin -f lavfi -i color=size=256x144:rate=10 -t 0.3 -c:v "+key+" -preset p4 -rc vbr -cq 24 -b:v 0 -f null -",15000,token);var r=true;lock(available)available[key]=r;return r;}catch(OperationCanceledException){throw;}catch{var r=false;lock(available)available[key]=r;return r;}}
+  public bool GpuAvailable(string codec,CancellationToken token){string key=codec=="HEVC"?"hevc_nvenc":(codec=="AV1"?"av1_nvenc":"h264_nvenc");lock(available)if(available.ContainsKey(key))return available[key];try{Capture(Tool("ffmpeg"),"-v error -nostdin -f lavfi -i color=size=256x144:rate=10 -t 0.3 -c:v "+key+" -preset p4 -rc vbr -cq 24 -b:v 0 -f null -",15000,token);lock(available)available[key]=true;return true;}catch(OperationCanceledException){throw;}catch{lock(available)available[key]=false;return false;}}
   /// <summary>
   /// Auto falls back to the CPU encoders. NVIDIA fails instead of falling back. AV1 has no CPU path
   /// here.

@@ -58,7 +58,7 @@ namespace CompactarVideo {
    view.NewWindowRequested += delegate(object s,CoreWebView2NewWindowRequestedEventArgs e){ e.Handled=true; };
    view.PermissionRequested += delegate(object s,CoreWebView2PermissionRequestedEventArgs e){ e.State=CoreWebView2PermissionState.Deny; };
    view.DownloadStarting += delegate(object s,CoreWebView2DownloadStartingEventArgs e){ e.Cancel=true; };
-   view.WebMessageReceived += new EventHandler<CoreWebView2WebMessageReceivedEventArgs>(Message);
+   view.WebMessageReceived += Message;
    view.Navigate("https://compactar.local/index.html");
   } catch(Exception ex){ MessageBox.Show(this,"Não foi possível abrir a interface. Verifique o Microsoft Edge WebView2 Runtime e os arquivos do aplicativo.\r\n\r\n"+ex.Message,"Compactar Vídeo",MessageBoxButtons.OK,MessageBoxIcon.Error); Close(); } }
   /// <summary>
