@@ -104,15 +104,15 @@ namespace CompactarVideo {
   public string Benchmark(string input,Options options,Action<int,string> progress,CancellationToken token){var info=Inspect(input,token);var text=new StringBuilder("Foi testada apenas uma amostra de até 6 segundos. O vídeo inteiro não foi compactado.\r\n\r\n");string temp=Path.Combine(Store.Root,"amostras",Guid.NewGuid().ToString("N"));Directory.CreateDirectory(temp);
    // The sample starts a third of the way in when the video is longer than 12 s, otherwise at 0.
    // Stream copy keeps preparation time out of the measurements.
-   try{string source=Path.Combine(temp,"trecho-original.mkv");progress(-1,"Preparando uma única amostra para os dois testes...");double start=info.Duration>12?info.Duration/3.0:0;Capture(Tool("ffmpeg"),"-v error -nostdin -n -protocol_whitelist file,pipe -ss "+start.ToString(CultureInfo.InvariantCulture)+" -i "+Quote(Path.GetFullPath(input))+" -t 6 -map 0:V:0 -map 0:a:0? -c copy -avoid_negative_ts make_zero "+Quote(source),60000,token);double best=double.MaxValue;string bestText="";int tested=0;
+   try{string source=Path.Combine(temp,"trecho-original.mkv");progress(-1,"Preparando uma única amostra para os dois testes...");double start=info.Duration>12?info.Duration/3.0:0;Capture(Tool("ffmpeg"),"-v error -nostdin -n -protocol_whitelist file,pipe -ss "+start.ToString(CultureInfo.InvariantCulture)+" -i "+Quote(Path.GetFullPath(input))+" -t 6 -map 0:V:0 -map 0:a:0? -c copy -avoid_negative_ts make_zero "+Quote(source),60000,token);double best=double.MaxValue;string bestHardware="";int tested=0;
     foreach(string hw in new[]{"CPU","NVIDIA"}){
      // CPU is skipped for AV1 because Encoder rejects AV1 without NVENC.
      if(options.Codec=="AV1"&&hw=="CPU")continue;
      // The target size is cleared so each run uses the quality setting and not a derived bitrate.
      if(hw=="NVIDIA"&&!GpuAvailable(options.Codec,token)){text.AppendLine("NVIDIA: indisponível para este codec.");continue;}var test=options.Copy();test.Mode="Compactar";test.Hardware=hw;test.Start=0;test.Seconds=6;test.TargetMB=0;test.OutputDirectory=temp;progress(-1,"Medindo "+hw+"...");
      // The output is deleted after each run so the temp folder only holds the source sample.
-     var result=Compress(source,test,progress,token);string label=hw=="CPU"?"Processador (CPU)":"Placa NVIDIA (GPU)";text.AppendLine(string.Format(CultureInfo.GetCultureInfo("pt-BR"),"{0}: levou {1:F2} segundos; trecho convertido com {2:N0} KB.",label,result.Elapsed,result.After/1024.0));if(result.Elapsed<best){best=result.Elapsed;bestText=hw;}tested++;File.Delete(result.Output);}
-    if(tested>1)text.AppendLine("\r\nNesta amostra, "+(bestText=="CPU"?"o processador (CPU)":"a placa NVIDIA (GPU)")+" terminou em menos tempo.");
+     var result=Compress(source,test,progress,token);string label=hw=="CPU"?"Processador (CPU)":"Placa NVIDIA (GPU)";text.AppendLine(string.Format(CultureInfo.GetCultureInfo("pt-BR"),"{0}: levou {1:F2} segundos; trecho convertido com {2:N0} KB.",label,result.Elapsed,result.After/1024.0));if(result.Elapsed<best){best=result.Elapsed;bestHardware=hw;}tested++;File.Delete(result.Output);}
+    if(tested>1)text.AppendLine("\r\nNesta amostra, "+(bestHardware=="CPU"?"o processador (CPU)":"a placa NVIDIA (GPU)")+" terminou em menos tempo.");
     return text+"\r\nA preparação do trecho ficou fora dos tempos acima. A comparação inclui leitura do trecho, filtros e gravação; não mede apenas o codificador. Não garante o mesmo resultado no vídeo inteiro ou a mesma qualidade visual. Amostras removidas; nenhuma configuração foi alterada.";
    }finally{foreach(string f in Directory.GetFiles(temp))File.Delete(f);Directory.Delete(temp);}
   }
